@@ -135,7 +135,7 @@ internal sealed class Plugin : BaseUnityPlugin
 	void OnDestroy()
 	{
 		if (Panel != null) Panel.Dismiss();
-		harmony?.UnpatchSelf();
+		harmony?.UnpatchAll(harmony.Id);
 		bookScene = null;
 		dailyDispatch = null;
 		Log = null;
