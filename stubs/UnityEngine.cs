@@ -2,7 +2,7 @@
 // GameObjects holding components and children, transforms with paths, behaviours with their
 // Awake/OnDisable/OnDestroy/LateUpdate messages, the value types, Time, Resources, JsonUtility
 // (handing on to Newtonsoft.Json), textures and sprites. Nothing is rendered. Destroy acts at once
-// rather than at the end of the frame; Frame.Advance plays the engine's per-frame loop.
+// rather than at the end of the frame; Frame plays the engine's per-frame loop.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -280,13 +280,17 @@ namespace UnityEngine
 
     public class ScriptableObject : Object { }
 
-    /// <summary>The engine's frame: advances Time and sends LateUpdate to every active, enabled behaviour.</summary>
+    /// <summary>The engine's frame: Next starts one (Time moves on), LateUpdate ends it by sending
+    /// LateUpdate to every active, enabled behaviour.</summary>
     public static class Frame
     {
-        public static void Advance(float seconds = 1f / 60)
+        public static void Next(float seconds = 1f / 60)
         {
             Time.frameCount++;
             Time.unscaledTime += seconds;
+        }
+        public static void LateUpdate()
+        {
             foreach (var behaviour in Object.Live<MonoBehaviour>())
                 if (behaviour.isActiveAndEnabled) behaviour.SendMessageTo("LateUpdate");
         }
