@@ -18,7 +18,7 @@ namespace UnityEngine
         private static readonly List<Object> live = new List<Object>();
         private bool destroyed;
         public Object() { live.Add(this); }
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         internal bool IsAlive => !destroyed;
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -89,7 +89,6 @@ namespace UnityEngine
         private Component Attach(Component component)
         {
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             return component;
         }
@@ -113,7 +112,6 @@ namespace UnityEngine
             {
                 var clone = component.CloneComponent();
                 map[component] = copy.Attach(clone);
-                clone.name = name;
             }
             map[this] = copy;
             foreach (Transform child in transform) child.gameObject.CloneTree(map).transform.SetParent(copy.transform, false);
@@ -132,6 +130,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        /// <summary>A component's name is its GameObject's.</summary>
+        public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>()
         {

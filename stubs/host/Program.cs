@@ -2,7 +2,15 @@
 // It builds the game's managers, loads the plug-in as the chainloader does, then reads one game
 // event per line (from the file named on the command line, or standard input) and calls the game
 // stand-in's own method for it, so the plug-in's patches run as in the game. After each line it
-// prints what changed. See sample.txt for the lines it reads.
+// prints what changed, and the commission panel's desk whole while it is open. The lines:
+//   version V | daily [offers N]     game version; the daily caravan plug-in (before the plug-in loads)
+//   race R | item ID "Title" "Text" PRICE RESOURCE [OLD_KEY...] | forget KEY | stock RACE KEY...
+//   give RESOURCE N [BUILDING]      starting resources, or N one-unit packets in a building's storage
+//   newgame | day | launching on|off
+//   arrive RACE (Guest.OnLoad) | reload N (GuestCaravan.OnLoad) | open N (GuestCaravan.OnCaravan)
+//   select K (the merchant's K-th card) | cancel (the merchant's Cancel button) | back (a Back press)
+//   click NAME (a control of the panel, or a card by title) | press Overlay/Left|Right | scheme S
+//   save PATH | load PATH | tavern load|save PATH | pending (CommissionCalendar.TryGetPendingDelivery)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -192,7 +200,7 @@ internal static class Program
             case "back": OverlayManager.Instance.Cancel(false); return;
             case "click":
                 var root = Plugin.Panel != null ? Plugin.Panel.transform : Merchant.transform;
-                var button = root.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == w[1] || b.gameObject.name == w[1])
+                var button = root.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == w[1])
                     ?? Merchant.GetComponentsInChildren<UICardItem>().Where(c => Title(c) == w[1]).Select(c => c.GetCardButton()).FirstOrDefault();
                 if (button == null) throw new ArgumentException("no control named " + w[1]);
                 Click(button);
@@ -219,12 +227,13 @@ internal static class Program
         Console.WriteLine("  saved " + (at < 0 ? "without commissions" : text.Substring(at, text.Length - at - 1)));
     }
 
-    /// <summary>Prints the lines of the state that differ from the last print.</summary>
+    /// <summary>Prints the lines of the state that differ from the last print, then the panel's desk whole.</summary>
     static void Show()
     {
         var now = State().ToList();
         foreach (var line in now.Where(l => !shown.Contains(l))) Console.WriteLine("  " + line);
         shown = now;
+        if (Plugin.Panel != null) foreach (var line in Desk()) Console.WriteLine("  " + line);
     }
 
     static IEnumerable<string> State()
@@ -236,13 +245,21 @@ internal static class Program
         var book = Plugin.Book;
         yield return $"book: day {book.day}, visits {book.lastVisit}, dawn {book.dawnVisit}, spent [{string.Join(",", book.spent)}], order "
             + (book.Pending ? $"{book.pool}: {string.Join(", ", book.items)}" : "none");
+        yield return Plugin.Panel != null ? "commission panel open" : "commission panel closed";
         yield return "dropped items: " + string.Join(", ", ItemManager.Instance.GetDragItems().Select(d => d.GetItemIdentifier()));
         var merchant = Merchant;
         if (!merchant.isActiveAndEnabled) { yield return "merchant closed"; yield break; }
         yield return $"merchant: {merchant.GetHeaderText()} | {merchant.GetText()} | cancel: {merchant.GetCancelText()}";
         foreach (var card in merchant.GetComponentsInChildren<UICardItem>())
-            yield return $"  card {Title(card)} ({card.transform.Find("Price").GetComponent<TMP_Text>().text}){(card.CanBeClicked() ? "" : " unclickable")}";
-        if (Plugin.Panel == null) yield break;
+        {
+            var price = card.transform.Find("Price");
+            yield return $"  card {Title(card)}{(price.gameObject.activeSelf ? $" ({price.GetComponent<TMP_Text>().text})" : "")}{(card.CanBeClicked() ? "" : " unclickable")}";
+        }
+    }
+
+    static IEnumerable<string> Desk()
+    {
+        yield return "commission panel:";
         var selected = EventSystem.current.currentSelectedGameObject;
         foreach (var node in Plugin.Panel.GetComponentsInChildren<Transform>())
         {
