@@ -113,15 +113,11 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        /// <summary>Every line written by any source, in order, so a host can show what was logged.</summary>
-        public static event Action<string> LineWritten;
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
         private void Write(string level, object data)
         {
-            var line = $"[{level}:{SourceName}] {data}";
-            Console.WriteLine(line);
-            LineWritten?.Invoke(line);
+            Console.WriteLine($"[{level}:{SourceName}] {data}");
         }
     }
 }

@@ -40,11 +40,10 @@ internal sealed class DailyCaravan : BaseUnityPlugin
 
 internal static class Program
 {
-    static readonly List<GuestCaravan> caravans = new List<GuestCaravan>();
+    internal static readonly List<GuestCaravan> caravans = new List<GuestCaravan>();
     static readonly TavernSaveManager tavern = new TavernSaveManager();
-    static GameObject game;
-    static DailyCaravan daily;
-    static bool pluginLoaded;
+    internal static GameObject game, plugin;
+    internal static DailyCaravan daily;
     static List<string> shown = new List<string>();
     static readonly Action<Guest, int> GuestOnLoad = NonVirtual();
 
@@ -53,26 +52,31 @@ internal static class Program
         var input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
         BuildGame();
         string line;
-        while ((line = input.ReadLine()) != null)
-        {
-            line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) continue;
-            Console.WriteLine("> " + line);
-            Frame.Next();
-            try { Run(Words(line)); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is KeyNotFoundException)
-            {
-                Console.WriteLine("  ! could not read the line: " + e.Message);
-            }
-            Frame.LateUpdate();
-            Show();
-        }
+        while ((line = input.ReadLine()) != null) Line(line);
         return 0;
     }
 
-    /// <summary>The game's scene: its managers on one object, with an event system and player input.</summary>
-    static void BuildGame()
+    /// <summary>One frame: the line's event, then the frame's LateUpdate, then what changed.</summary>
+    internal static void Line(string line)
     {
+        line = line.Trim();
+        if (line.Length == 0 || line.StartsWith("#")) return;
+        Console.WriteLine("> " + line);
+        Frame.Next();
+        try { Run(Words(line)); }
+        catch (Exception e) when (e is FormatException || e is ArgumentException || e is ArgumentOutOfRangeException || e is IndexOutOfRangeException || e is KeyNotFoundException)
+        {
+            Console.WriteLine("  ! could not read the line: " + e.Message);
+        }
+        Frame.LateUpdate();
+        Show();
+    }
+
+    /// <summary>The game's scene: its managers on one object, with an event system and player input.</summary>
+    internal static void BuildGame()
+    {
+        caravans.Clear();
+        shown.Clear();
         game = new GameObject("Game");
         foreach (var type in new[] { typeof(DaytimeManager), typeof(GameManager), typeof(GameDataManager), typeof(AddressablesManager),
             typeof(ItemManager), typeof(ResourceManager), typeof(CityManager), typeof(RaceManager), typeof(Helper), typeof(GamepadManager),
@@ -104,12 +108,12 @@ internal static class Program
     }
 
     /// <summary>As the chainloader: the BaseUnityPlugin type carrying BepInPlugin, added to a new GameObject.</summary>
-    static void LoadPlugin()
+    internal static void LoadPlugin()
     {
-        if (pluginLoaded) return;
-        pluginLoaded = true;
+        if (plugin) return;
         var type = Assembly.Load("CaravanCommissions").GetTypes().Single(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
-        new GameObject(type.Name).AddComponent(type);
+        plugin = new GameObject(type.Name);
+        plugin.AddComponent(type);
     }
 
     /// <summary>The game's call of Guest.OnLoad itself for a new arrival, not GuestCaravan's override.</summary>
@@ -129,7 +133,7 @@ internal static class Program
     static UIOverlayMerchant Merchant => OverlayManager.Instance.GetMerchant();
     static int Today => DaytimeManager.Instance.CurrentDay();
 
-    static void Run(string[] w)
+    internal static void Run(string[] w)
     {
         switch (w[0])
         {
