@@ -171,7 +171,7 @@ internal sealed class Plugin : BaseUnityPlugin
 		var day = DaytimeManager.Instance.CurrentDay();
 		// A new Visit, and so a new visit number, is started when the caravan has none yet or its
 		// Visit belongs to a different day.
-		return arrivals.TryGetValue(guest, out _ ) is false || arrivals.TryGetValue(guest, out var visit) && visit.Day != day ? Arrive(guest, day) : visit;
+		return !arrivals.TryGetValue(guest, out var visit) || visit.Day != day ? Arrive(guest, day) : visit;
 	}
 	/// <summary>
 	/// With nothing pending on a screen this visit owns, the game's own cancel callback runs, or a
@@ -281,7 +281,7 @@ internal sealed class Plugin : BaseUnityPlugin
 				visit = opening;
 				if (visit == null)
 				{
-					if (Callback.Invoke(merchant)?.Target != __instance || CancelCallback.Invoke(merchant)?.Target != __instance) return true;
+					if (Callback(merchant)?.Target != __instance || CancelCallback(merchant)?.Target != __instance) return true;
 					visit = Current(__instance);
 				}
 				if (visit.Guest != __instance) return true;
